@@ -513,6 +513,9 @@ public class Plugin : BaseUnityPlugin
     }
 
     shipFittings.Clear();
+    // The per-ship entries belong to this plug-in's config file; a reload binds them anew.
+    seatFilters.Clear();
+    shipSettings.Clear();
     if (OarMesh) Destroy(OarMesh);
     if (OarTexture) Destroy(OarTexture);
     OarMesh = null;
