@@ -65,10 +65,7 @@ public class ZNetView : MonoBehaviour
     private ZDO m_zdo;
     private readonly Dictionary<string, Action<long, object[]>> rpcs = new Dictionary<string, Action<long, object[]>>();
 
-    private void Awake()
-    {
-        if (!m_forceDisableInit) m_zdo = new ZDO();
-    }
+    private void Awake() => m_zdo = m_forceDisableInit ? null : new ZDO();
 
     public bool IsValid() => m_zdo != null;
     public ZDO GetZDO() => m_zdo;

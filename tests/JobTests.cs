@@ -65,6 +65,7 @@ namespace HeaveHo.Tests
             var server = new ServerSettings(Plugin.ModGuid, serverFile, new ManualLogSource("server"));
             var strength = serverFile.Bind("1. Rowing", "Rower strength", 7f, new ConfigDescription(""));
             server.Add(strength);
+            server.Add(serverFile.Bind("5. Ship: Raft", "Rowing seat names", "oar", new ConfigDescription("")));
             serverFile.Bind("3. Oars and splashes", "Show oars", true, new ConfigDescription(""));
             ZNet serverNet = new ZNet(true), clientNet = new ZNet(false);
             ZRoutedRpc serverRpc = new ZRoutedRpc(), clientRpc = new ZRoutedRpc();
@@ -81,6 +82,7 @@ namespace HeaveHo.Tests
             Assert.Equal(7f, Plugin.RowerStrength.Value);
             Assert.False(Plugin.ShowOars.Value);
             Assert.Contains("Using the server's values", Log.ToString());
+            Assert.Equal("oar", Plugin.GetSeatNameFilter("Raft").Value);
             strength.Value = 5f;
             Exchange();
             Assert.Equal(5f, Plugin.RowerStrength.Value);
@@ -105,6 +107,8 @@ namespace HeaveHo.Tests
             Assert.Equal(2, Named(ship, "HeaveHo_Oar_").Length);
             Assert.Contains("(0.50,0.60,-5.00) excluded (helm)", Log.ToString());
             Assert.Contains("anim='attach_bed' sit=(0.90,0.60,2.00) excluded", Log.ToString());
+            Spawn("Dinghy", s => Chair(s, 0.5f, -5f));
+            Assert.Equal(2, Log.ToString().Split("excluded (helm)").Length);
         }
 
         [Fact]
@@ -181,14 +185,13 @@ namespace HeaveHo.Tests
         }
 
         [Fact]
-        public void J9_OarlocksSitAtTheMeasuredRailOrTheHullsPorts()
+        public void J9_OarlocksSitAtTheRailMeasuredBesideTheSeats()
         {
             Load();
             var skiff = Spawn("Skiff");
-            var longship = Spawn("VikingShip");
             Frames(1);
             Near(new Vector3(1.5f, 1.3f, -1f), Named(skiff, "HeaveHo_Oar_0")[0].localPosition, 0.03);
-            Near(new Vector3(-2.44f, 0.83f, -1.34f), Named(longship, "HeaveHo_Oar_1")[0].localPosition);
+            Near(new Vector3(-1.5f, 1.3f, 1f), Named(skiff, "HeaveHo_Oar_3")[0].localPosition, 0.03);
         }
 
         [Fact]
