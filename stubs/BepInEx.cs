@@ -15,10 +15,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public static class Paths
@@ -86,12 +85,10 @@ namespace BepInEx.Configuration
         {
             Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
@@ -113,12 +110,6 @@ namespace BepInEx.Configuration
         public AcceptableValueList(params T[] acceptableValues) { AcceptableValues = acceptableValues; }
         public T[] AcceptableValues { get; }
         public override object Clamp(object value) => AcceptableValues.Contains((T)value) ? value : AcceptableValues[0];
-    }
-
-    public class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-        public ConfigEntryBase ChangedSetting { get; }
     }
 
     public abstract class ConfigEntryBase
@@ -165,7 +156,7 @@ namespace BepInEx.Configuration
                 T clamped = Description.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value);
                 if (Equals(clamped, current)) return;
                 current = clamped;
-                ConfigFile.OnSettingChanged(this);
+                ConfigFile.OnSettingChanged();
             }
         }
 
@@ -198,9 +189,9 @@ namespace BepInEx.Configuration
         // Lines of the file that no entry is bound to yet.
         private Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
+        public event EventHandler SettingChanged;
 
-        internal void OnSettingChanged(ConfigEntryBase entry) => SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+        internal void OnSettingChanged() => SettingChanged?.Invoke(this, EventArgs.Empty);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {

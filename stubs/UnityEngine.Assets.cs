@@ -99,7 +99,6 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
-        private readonly HashSet<string> keywords = new HashSet<string>();
 
         public Material(Shader shader) { this.shader = shader; }
 
@@ -109,7 +108,6 @@ namespace UnityEngine
             name = source.name;
             renderQueue = source.renderQueue;
             properties = new Dictionary<string, object>(source.properties);
-            keywords = new HashSet<string>(source.keywords);
         }
 
         public Shader shader { get; set; }
@@ -122,8 +120,8 @@ namespace UnityEngine
         public void SetTextureOffset(string name, Vector2 offset) => properties[name + "_Offset"] = offset;
         public void SetColor(string name, Color c) => properties[name] = c;
         public Color GetColor(string name) => properties.TryGetValue(name, out object c) && c is Color color ? color : default;
-        public void EnableKeyword(string k) => keywords.Add(k);
-        public void DisableKeyword(string k) => keywords.Remove(k);
+        // Nothing here draws, so shader keywords change nothing.
+        public void DisableKeyword(string keyword) { }
     }
 
     public class MeshFilter : Component
@@ -171,7 +169,6 @@ namespace UnityEngine
     {
         public Collider collider { get; set; }
         public Vector3 point { get; set; }
-        public float distance { get; set; }
     }
 
     public static class Physics
@@ -201,9 +198,8 @@ namespace UnityEngine
                 }
                 if (near < 0f || near > far) continue;
                 Vector3 point = t.TransformPoint(o + d * near + box.center);
-                float distance = Vector3.Distance(origin, point);
-                if (distance <= maxDistance)
-                    hits.Add(new RaycastHit { collider = box, point = point, distance = distance });
+                if (Vector3.Distance(origin, point) <= maxDistance)
+                    hits.Add(new RaycastHit { collider = box, point = point });
             }
             return hits.ToArray();
         }
