@@ -90,5 +90,6 @@ string Hud()
     GameObject hud = Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g.name == "HeaveHo_Hud");
     if (hud == null || !hud.activeSelf) return "HUD hidden";
     int arrows = hud.GetComponentsInChildren<Transform>().Count(a => a.name == "HeaveHo_HudArrow");
-    return $"HUD at {hud.transform.position}, {arrows} arrows, stroke bar {hud.GetComponentsInChildren<Transform>().Last().localScale.x / 0.4f:F2}";
+    Transform bar = hud.GetComponentsInChildren<Transform>().First(b => b.name == "HeaveHo_HudBar");
+    return $"HUD at {hud.transform.position}, {arrows} arrows, stroke bar {bar.localScale.x / 0.4f:F2}";
 }

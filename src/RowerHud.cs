@@ -104,6 +104,7 @@ namespace HeaveHo
             arrows.SetParent(root.transform, false);
             chevrons = new[] { Chevron(0f), Chevron(0.12f) };
             bar = Part(PrimitiveType.Cube, root.transform, new Vector3(0f, -0.15f, 0f), 0f);
+            bar.name = "HeaveHo_HudBar";
             if (icon != null)
             {
                 Transform quad = Part(PrimitiveType.Quad, root.transform, new Vector3(-0.3f, 0f, 0f), 0f);
@@ -126,13 +127,10 @@ namespace HeaveHo
 
         private static Transform Part(PrimitiveType type, Transform parent, Vector3 position, float roll)
         {
-            var go = GameObject.CreatePrimitive(type);
-            UnityEngine.Object.DestroyImmediate(go.GetComponent<Collider>());
-            go.name = "HeaveHo_HudPart";
-            go.transform.SetParent(parent, false);
-            go.transform.localPosition = position;
-            go.transform.localRotation = Quaternion.Euler(0f, 0f, roll);
-            return go.transform;
+            Transform part = RowingShip.MakePart(type, parent, null, 0);
+            part.localPosition = position;
+            part.localRotation = Quaternion.Euler(0f, 0f, roll);
+            return part;
         }
     }
 }

@@ -947,7 +947,7 @@ namespace HeaveHo
             return best;
         }
 
-        private static Transform MakePart(PrimitiveType type, Transform parent, Material mat, int layer)
+        internal static Transform MakePart(PrimitiveType type, Transform parent, Material mat, int layer)
         {
             var go = GameObject.CreatePrimitive(type);
             // Primitives come with a collider that would collide with the hull.
