@@ -115,9 +115,7 @@ namespace HeaveHo.Tests
         public void J5_ForwardAtAnOarShiftsTheGearInsteadOfWalking()
         {
             Load();
-            var ship = Spawn("VikingShip");
-            Sit(ship, 0);
-            Frames(1);
+            var ship = Seated();
             Assert.Contains(Me.m_messages, m => m.StartsWith("TopLeft:"));
             Shift(+1);
             Assert.Equal(1, RowingShip.LocalRowingShip.LocalGear);
@@ -130,9 +128,7 @@ namespace HeaveHo.Tests
         public void J6_RowingSpendsStaminaByGearAndTheExhaustedRest()
         {
             Load();
-            var ship = Spawn("VikingShip");
-            Sit(ship, 0);
-            Frames(1);
+            var ship = Seated();
             Shift(+1);
             float start = Me.m_stamina;
             Frames(50);
@@ -156,9 +152,7 @@ namespace HeaveHo.Tests
         public void J7_TheOwnerPublishesTheCrewsPingsAsMasks()
         {
             Load();
-            var ship = Spawn("VikingShip");
-            Sit(ship, 2);
-            Frames(1);
+            var ship = Seated("VikingShip", 2);
             Shift(+2);
             Row(ship, 1 * 4 + 0);
             Frames(1);
@@ -174,10 +168,7 @@ namespace HeaveHo.Tests
         public void J8_RowersPushTheShipForward()
         {
             Load();
-            var ship = Spawn("VikingShip");
-            var body = ship.GetComponent<Rigidbody>();
-            Sit(ship, 0);
-            Frames(1);
+            var body = Seated().GetComponent<Rigidbody>();
             Shift(+2);
             Near(new Vector3(0f, 0f, 2f * 0.25f * 1000f), body.GetAccumulatedForce());
             Frames(50);
@@ -238,9 +229,7 @@ namespace HeaveHo.Tests
             ZNetScene.instance.m_prefabs.AddRange(new[] { new GameObject("vfx_test_in"), new GameObject("vfx_test_out") });
             Plugin.EntryEffects.Value = "vfx_test_in";
             Plugin.ExitEffects.Value = "vfx_test_out";
-            var ship = Spawn("VikingShip");
-            Sit(ship, 0);
-            Frames(1);
+            var ship = Seated();
             Shift(+1);
             Frames(200);
             GameObject[] Clones(string name) => Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.name == name + "(Clone)").ToArray();
@@ -256,9 +245,8 @@ namespace HeaveHo.Tests
         public void J13_TheHudShowsTheGearAtTheAnchorWhileRowing()
         {
             Load();
-            var ship = Spawn("VikingShip");
-            Sit(ship, 0);
-            Frames(2);
+            Seated();
+            Frames(1);
             var hud = Resources.FindObjectsOfTypeAll<GameObject>().Single(g => g.name == "HeaveHo_Hud");
             Assert.True(hud.activeSelf);
             Near(RowingShip.LocalRowingShip.LocalHudAnchor, hud.transform.position);
@@ -282,9 +270,7 @@ namespace HeaveHo.Tests
         {
             Load();
             RowerHud.Unload();
-            var ship = Spawn("VikingShip");
-            Sit(ship, 0);
-            Frames(1);
+            var ship = Seated();
             Shift(+2);
             Shift(-3);
             Shift(+2);
@@ -303,9 +289,7 @@ namespace HeaveHo.Tests
         public void J15_UnloadTakesEverythingAway()
         {
             Load();
-            var ship = Spawn("VikingShip");
-            Sit(ship, 0);
-            Frames(1);
+            var ship = Seated();
             Shift(+1);
             Object.Destroy(Plugin);
             Plugin = null;

@@ -82,9 +82,8 @@ namespace HeaveHo.Tests
             Load();
             Assert.Contains("Couldn't load oar.obj: OBJ has no faces", Log.ToString());
             Assert.Contains("Couldn't load 'heaveho' asset bundle", Log.ToString());
-            var ship = Spawn("VikingShip");
-            Sit(ship, 0);
-            Frames(3);
+            var ship = Seated();
+            Frames(2);
             Assert.Single(Named(Named(ship, "HeaveHo_Oar_0")[0].gameObject, "Cylinder"));
             var hud = Resources.FindObjectsOfTypeAll<GameObject>().Single(g => g.name == "HeaveHo_Hud");
             Assert.Contains(hud.GetComponentsInChildren<MeshRenderer>(), r => r.sharedMaterial?.mainTexture != null);
@@ -111,10 +110,7 @@ namespace HeaveHo.Tests
         public void GearStepsOnEdgesWithinBackAndHardAndLeavingResetsIt()
         {
             Load();
-            var ship = Spawn("VikingShip");
-            var rowing = ship.GetComponent<RowingShip>();
-            Sit(ship, 0);
-            Frames(1);
+            var rowing = Seated().GetComponent<RowingShip>();
             Frames(10, 1f);
             Assert.Equal(1, rowing.LocalGear);
             Shift(+5);
@@ -171,9 +167,7 @@ namespace HeaveHo.Tests
         {
             Config("[5. Ship: Skiff]\nOar physics = false\n");
             Load();
-            var ship = Spawn("Skiff");
-            Sit(ship, 0);
-            Frames(1);
+            var ship = Seated("Skiff");
             Shift(+2);
             Frames(10);
             Assert.Equal(1, Mask(ship, "HeaveHo_RowerMask"));

@@ -87,6 +87,15 @@ namespace HeaveHo.Tests
 
         protected void Sit(GameObject ship, int seat) => Me.AttachStart(ship.GetComponentsInChildren<Chair>(true)[seat].m_attachPoint);
 
+        // A ship spawned with the local player sat at one of its oars, one frame on.
+        protected GameObject Seated(string prefab = "VikingShip", int seat = 0)
+        {
+            var ship = Spawn(prefab);
+            Sit(ship, seat);
+            Frames(1);
+            return ship;
+        }
+
         // Frames with the forward/back control held at the given value, as the game's controller gives it.
         protected void Frames(int count, float forward = 0f)
         {
