@@ -21,6 +21,9 @@ scene.m_prefabs.AddRange(new[] { new GameObject("vfx_water_surface_fish"), new G
 new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
 new GameObject("Hud").AddComponent<Hud>();
 new GameObject("Main Camera").AddComponent<Camera>().transform.position = new Vector3(0f, 34f, -20f);
+// A single-player world: the game is its own server.
+ZNet.instance = new ZNet(true);
+ZRoutedRpc.instance = new ZRoutedRpc();
 Player player = Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
 
 // The ship's prefab, built whole before Ship wakes: hull, helm at the stern, benches along both sides.

@@ -78,14 +78,19 @@ namespace HeaveHo.Shared
             return package;
         }
 
-        private void OnAsked(long sender, ZPackage request) => rpc?.InvokeRoutedRPC(sender, rpcName, Pack());
+        // A request is empty; the server's own broadcast arrives here too, and gets no answer.
+        private void OnAsked(long sender, ZPackage request)
+        {
+            if (request.GetArray().Length == 0)
+                rpc?.InvokeRoutedRPC(sender, rpcName, Pack());
+        }
 
         private void OnValues(long sender, ZPackage package)
         {
-            int count = package.ReadInt();
-            // Another client's request arrives here too, empty.
-            if (count == 0)
+            // Requests, this client's own among them, arrive here too, empty.
+            if (package.GetArray().Length == 0)
                 return;
+            int count = package.ReadInt();
             for (int i = 0; i < count; i++)
                 serverValues[new ConfigDefinition(package.ReadString(), package.ReadString())] = package.ReadString();
             int taken = 0;

@@ -1,6 +1,7 @@
 // Stand-in for the BepInEx mod loader (BepInEx.dll): the plug-in attribute and base class, the
 // loader's folders, the config file and the log. The config file is plain "[Section]" and
-// "Key = value" text; lines not bound yet wait as orphans and are written back on Save.
+// "Key = value" text; lines not bound yet wait as orphans and are written back on Save, which
+// also runs whenever a bound entry's value changes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -147,7 +148,7 @@ namespace BepInEx.Configuration
             current = defaultValue;
         }
 
-        // Kept within the acceptable values; a change is told to the config file's listeners.
+        // Kept within the acceptable values; a change is saved and told to the config file's listeners.
         public T Value
         {
             get => current;
@@ -191,15 +192,19 @@ namespace BepInEx.Configuration
 
         public event EventHandler SettingChanged;
 
-        internal void OnSettingChanged() => SettingChanged?.Invoke(this, EventArgs.Empty);
+        internal void OnSettingChanged()
+        {
+            Save();
+            SettingChanged?.Invoke(this, EventArgs.Empty);
+        }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             ConfigDefinition definition = new ConfigDefinition(section, key);
             if (entries.TryGetValue(definition, out ConfigEntryBase bound)) return (ConfigEntry<T>)bound;
             ConfigEntry<T> entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription);
-            if (OrphanedEntries.Remove(definition, out string saved)) entry.SetSerializedValue(saved);
             entries[definition] = entry;
+            if (OrphanedEntries.Remove(definition, out string saved)) entry.SetSerializedValue(saved);
             return entry;
         }
 

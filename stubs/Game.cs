@@ -160,8 +160,13 @@ public class ZRoutedRpc
     private readonly List<(long target, string method, object[] args)> sent = new List<(long, string, object[])>();
 
     public void Register<T>(string name, Action<long, T> f) => handlers[name] = (sender, args) => f(sender, (T)args[0]);
-    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) =>
+    // A message to everybody, or to this peer, reaches this peer's own handler at once too.
+    public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
+    {
         sent.Add((targetPeerID, methodName, parameters));
+        if ((targetPeerID == Everybody || targetPeerID == peer) && handlers.TryGetValue(methodName, out var f))
+            f(peer, Copy(parameters));
+    }
 
     // The host's part: what this peer sent to the other one (or to everybody) arrives there.
     public void DeliverTo(ZRoutedRpc other)
@@ -170,8 +175,10 @@ public class ZRoutedRpc
         sent.Clear();
         foreach (var (_, method, args) in due)
             if (other.handlers.TryGetValue(method, out var f))
-                f(peer, args.Select(a => a is ZPackage p ? new ZPackage(p.GetArray()) : a).ToArray());
+                f(peer, Copy(args));
     }
+
+    private static object[] Copy(object[] args) => args.Select(a => a is ZPackage p ? new ZPackage(p.GetArray()) : a).ToArray();
 }
 
 public class ZPackage

@@ -90,6 +90,7 @@ namespace HeaveHo.Tests
             Engine.RunFrame();
             Assert.Equal(2f, Plugin.RowerStrength.Value);
             Assert.False(Plugin.ShowOars.Value);
+            Assert.Contains("Rower strength = 2\n", ConfigText);
         }
 
         [Fact]
