@@ -180,11 +180,7 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         internal bool started;
 
@@ -247,7 +243,7 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
     }
 
-    public class Camera : Behaviour
+    public class Camera : Component
     {
         public static Camera main => FindAll<Camera>().FirstOrDefault();
     }
