@@ -129,6 +129,7 @@ namespace HeaveHo
                         tex.filterMode = FilterMode.Bilinear;
                         return tex;
                     }
+                    UnityEngine.Object.Destroy(tex);
                 }
             return null;
         }

@@ -56,6 +56,7 @@ public class Plugin : BaseUnityPlugin
   }
 
   internal static GameObject? OarPrefab;
+  private static AssetBundle? oarBundle;
 
   internal static Mesh? OarMesh;
   internal static Texture2D? OarTexture;
@@ -293,6 +294,7 @@ public class Plugin : BaseUnityPlugin
       return;
     }
 
+    oarBundle = bundle;
     OarPrefab = bundle.LoadAsset<GameObject>("HeaveHo_Oar");
     if (!OarPrefab)
     {
@@ -521,6 +523,8 @@ public class Plugin : BaseUnityPlugin
     OarMesh = null;
     OarTexture = null;
     OarPrefab = null;
+    if (oarBundle) oarBundle.Unload(true);
+    oarBundle = null;
   }
 
   private static string? cachedBonusText;

@@ -74,6 +74,7 @@ namespace HeaveHo
         private Plugin.OarModel oarModel;
         private Material fittingMaterial;
         private Material objMaterial;
+        private readonly List<Material> oarMaterials = new List<Material>();
 
         internal static void DestroyAll()
         {
@@ -302,6 +303,8 @@ namespace HeaveHo
                 UnityEngine.Object.Destroy(objMaterial);
             if (fittingMaterial != null)
                 UnityEngine.Object.Destroy(fittingMaterial);
+            foreach (var m in oarMaterials)
+                UnityEngine.Object.Destroy(m);
         }
 
         private bool Valid => nview != null && nview.IsValid() && nview.GetZDO() != null;
@@ -873,7 +876,7 @@ namespace HeaveHo
 
         // The shared oar prefab without colliders, on the hull's layer, each material
         // rebuilt on the hull's shader with the prefab's texture and color.
-        private static Transform SpawnModel(Transform pivot, Material hullMaterial, int layer)
+        private Transform SpawnModel(Transform pivot, Material hullMaterial, int layer)
         {
             var go = Instantiate(Plugin.OarPrefab, pivot, false);
             go.name = "HeaveHo_OarModel";
@@ -908,6 +911,7 @@ namespace HeaveHo
                             material.DisableKeyword("_NORMALMAP");
                         }
                         materials[i] = material;
+                        oarMaterials.Add(material);
                     }
                     r.sharedMaterials = materials;
                 }

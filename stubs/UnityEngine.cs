@@ -265,6 +265,7 @@ namespace UnityEngine
         public static AssetBundle LoadFromFile(string path) => null;
         public T LoadAsset<T>(string name) where T : Object => null;
         public string[] GetAllAssetNames() => new string[0];
+        public void Unload(bool unloadAllLoadedObjects) { }
     }
 
     public static class SystemInfo
