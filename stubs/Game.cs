@@ -94,7 +94,7 @@ public class ZoneSystem : MonoBehaviour
     private void Awake() => instance = this;
 }
 
-public enum LiquidType { Water, Tar, All }
+public enum LiquidType { All }
 
 public static class Floating
 {

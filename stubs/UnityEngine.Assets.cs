@@ -8,17 +8,17 @@ using System.Linq;
 namespace UnityEngine.Rendering
 {
     public enum GraphicsDeviceType { Null, Vulkan }
-    public enum IndexFormat { UInt16, UInt32 }
+    public enum IndexFormat { UInt32 }
 }
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Cylinder, Cube, Quad }
     public enum TextureFormat { RGBA32 }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat }
+    public enum FilterMode { Bilinear }
     public enum ForceMode { Force }
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore }
 
     public class Mesh : Object
     {

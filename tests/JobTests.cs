@@ -116,7 +116,7 @@ namespace HeaveHo.Tests
         public void J5_ForwardAtAnOarShiftsTheGearInsteadOfWalking()
         {
             Load();
-            var ship = Seated();
+            Seated();
             Assert.Contains(Me.m_messages, m => m.StartsWith("TopLeft:"));
             Shift(+1);
             Assert.Equal(1, RowingShip.LocalRowingShip.LocalGear);
@@ -230,7 +230,7 @@ namespace HeaveHo.Tests
             ZNetScene.instance.m_prefabs.AddRange(new[] { new GameObject("vfx_test_in"), new GameObject("vfx_test_out") });
             Plugin.EntryEffects.Value = "vfx_test_in";
             Plugin.ExitEffects.Value = "vfx_test_out";
-            var ship = Seated();
+            Seated();
             Shift(+1);
             Frames(200);
             GameObject[] Clones(string name) => Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.name == name + "(Clone)").ToArray();
@@ -271,7 +271,7 @@ namespace HeaveHo.Tests
         {
             Load();
             RowerHud.Unload();
-            var ship = Seated();
+            Seated();
             Shift(+2);
             Shift(-3);
             Shift(+2);
