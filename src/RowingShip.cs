@@ -118,10 +118,10 @@ namespace HeaveHo
         }
 
         // Every per-ship value, falling back to its default.
-        private float Outboard => shipCfg?.Outboard == null ? 1.1f : shipCfg.Outboard.Value;
-        private float OarlockHeight => shipCfg == null || shipCfg.Height == null ? 0.5f : shipCfg.Height.Value;
+        private float Outboard => shipCfg?.Outboard == null ? Plugin.DefaultOutboard : shipCfg.Outboard.Value;
+        private float OarlockHeight => shipCfg == null || shipCfg.Height == null ? Plugin.DefaultHeight : shipCfg.Height.Value;
         private bool PerSeat => profile != null ||
-            (shipCfg != null && shipCfg.Placement.Value == "Per seat");
+            (shipCfg != null && shipCfg.Placement.Value == Plugin.PlacementPerSeat);
         private bool VisualsOn => shipCfg == null || shipCfg.Visuals.Value;
         private bool PhysicsOn => shipCfg == null || shipCfg.Physics.Value;
         private float OarScale => (shipCfg == null ? 1f : shipCfg.Scale.Value) * Plugin.OarModelScale.Value;
@@ -188,7 +188,6 @@ namespace HeaveHo
         {
             distance = 0f;
             railY = 0f;
-            var self = GetComponent<Ship>();
             Vector3 dir = transform.TransformDirection(new Vector3(-side, 0f, 0f));
             // Sweeps top-down in 5 cm steps from 2.5 m above to 0.3 m below the seat, so the first
             // hit is the highest part of the hull at this spot.
@@ -201,7 +200,7 @@ namespace HeaveHo
                 foreach (var h in Physics.RaycastAll(origin, dir, 20f, ~0, QueryTriggerInteraction.Ignore))
                 {
                     // Only colliders on this very ship count, not other ships or the world.
-                    if (h.collider == null || h.collider.GetComponentInParent<Ship>() != self)
+                    if (h.collider == null || h.collider.GetComponentInParent<Ship>() != shipComponent)
                         continue;
                     float x = Mathf.Abs(transform.InverseTransformPoint(h.point).x);
                     if (x > hit)
@@ -977,7 +976,7 @@ namespace HeaveHo
             gearPhase[1] = (gearPhase[1] + dt * rate * 0.75f) % (Mathf.PI * 2f);
             gearPhase[2] = (gearPhase[2] + dt * rate * 1.2f) % (Mathf.PI * 2f);
             bool show = Plugin.ShowOars.Value && VisualsOn;
-            float length = 3.2f * (shipCfg != null ? shipCfg.Scale.Value : 1f);
+            float length = Plugin.PlaceholderOarLength * (shipCfg != null ? shipCfg.Scale.Value : 1f);
 
             // Horizontal speed from the position change, so it works on peers that don't simulate
             // the rigidbody.
