@@ -269,7 +269,7 @@ public class Plugin : BaseUnityPlugin
     }
     catch (Exception e)
     {
-      Log.LogWarning($"Couldn't load oar.obj: " + e.Message);
+      Log.LogWarning("Couldn't load oar.obj: " + e.Message);
       // A mesh that loaded before a texture failure is dropped, so OarFor never wraps a
       // half-loaded model.
       OarMesh = null;
@@ -298,7 +298,7 @@ public class Plugin : BaseUnityPlugin
     OarPrefab = bundle.LoadAsset<GameObject>("HeaveHo_Oar");
     if (!OarPrefab)
     {
-      Log.LogWarning($"Bundle has no prefab named 'HeaveHo_Oar'. Assets in bundle: " +
+      Log.LogWarning("Bundle has no prefab named 'HeaveHo_Oar'. Assets in bundle: " +
         string.Join(", ", bundle.GetAllAssetNames()) + ". Using placeholder oars.");
       return;
     }
